@@ -19,6 +19,10 @@ namespace elvatia
         /// the executable's folder.
         /// </summary>
         private const string tokenFile = "elvatia-tokens.json";
+        /// <summary>
+        /// Base address of the booking API, taken from ELVATIA_API_URL when it is set.
+        /// </summary>
+        private static readonly string apiUrl = Environment.GetEnvironmentVariable("ELVATIA_API_URL") ?? "https://beds24.com/api/v2";
         private Dictionary<string, string> tokens;
         private Dictionary<string, string> data;
         public int AuthSetup(string inviteToken, string application)
@@ -30,7 +34,7 @@ namespace elvatia
            
             try
             {
-                var client = new RestClient("https://beds24.com/api/v2/authentication/setup");
+                var client = new RestClient(apiUrl + "/authentication/setup");
                 // A timeout of -1 lets the call wait with no time limit.
                 client.Timeout = -1;
                 var request = new RestRequest(Method.GET);
@@ -114,7 +118,7 @@ namespace elvatia
         /// </summary>
         public string AuthToken(string application)
         {
-            var client = new RestClient("https://beds24.com/api/v2/authentication/token");
+            var client = new RestClient(apiUrl + "/authentication/token");
             client.Timeout = -1;
             var request = new RestRequest(Method.GET);
             request.AddHeader("Accept", "application/json");
@@ -128,7 +132,7 @@ namespace elvatia
         /// </summary>
         public Reservations GetReservations()
         {
-            var client = new RestClient("https://beds24.com/api/v2/bookings?modifiedFrom=2022-04-15 00:00:00");
+            var client = new RestClient(apiUrl + "/bookings?modifiedFrom=2022-04-15 00:00:00");
             client.Timeout = -1;
             var request = new RestRequest(Method.GET);
             request.AddHeader("token", "YOUR_ACCESS_TOKEN");
@@ -232,7 +236,7 @@ namespace elvatia
             string logEntry = timestamp + ": " + message + "\n";
             try
             {
-                File.AppendAllText(".\\log\\elvatia.log", logEntry);
+                File.AppendAllText(Path.Combine("log", "elvatia.log"), logEntry);
             }
             catch (Exception e)
             {
