@@ -47,10 +47,22 @@ namespace cm_elvatia
                     string application = parameters["application"].ToLower(); 
                     return connector.AuthSetup(token, application);
                 }
+                if (parameters["action"].ToLower() == "download-bookings")
+                {
+                    elvatia.Elvatia.Log("download bookings");
+
+                    if (!parameters.ContainsKey("application"))
+                    {
+                        elvatia.Elvatia.Log("Error application is a required parameter");
+                        return 1;
+                    }
+                    return connector.downloadBookings(parameters["application"].ToLower());
+                }
             }
             
             // Exit code 2 means no recognised action was given. Code 1 means a required parameter
-            // is missing. Codes 0 and 3–5 come from AuthSetup.
+            // is missing. Codes 0 and 3–5 come from AuthSetup, and codes 0 and 5 from
+            // downloadBookings.
             return 2;
         }
     }

@@ -19,6 +19,7 @@ namespace elvatia
         /// the executable's folder.
         /// </summary>
         private const string tokenFile = "elvatia-tokens.json";
+        private const string bookingsFile = "elvatia-bookings.json";
         /// <summary>
         /// Base address of the booking API, taken from ELVATIA_API_URL when it is set.
         /// </summary>
@@ -113,33 +114,35 @@ namespace elvatia
             return 0;
         }
         /// <summary>
-        /// Exchanges a refresh token for an access token. The raw response body is printed and
-        /// returned without parsing.
+        /// Exchanges the refresh token saved for the application in the token file for an access
+        /// token. The raw response body is printed and returned without parsing.
         /// </summary>
         public string AuthToken(string application)
         {
+            tokens = JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(tokenFile));
             var client = new RestClient(apiUrl + "/authentication/token");
             client.Timeout = -1;
             var request = new RestRequest(Method.GET);
             request.AddHeader("Accept", "application/json");
-            request.AddHeader("refreshToken", "YOUR_REFRESH_TOKEN");
+            request.AddHeader("refreshToken", tokens[application]);
             IRestResponse response = client.Execute(request);
             Console.WriteLine(response.Content);
             return response.Content;
         }
         /// <summary>
-        /// Requests bookings modified since a fixed moment and prints the raw body to the console.
+        /// Requests the first page of bookings modified since a fixed moment, or the page that
+        /// pageLink names, prints the raw body to the console and returns the page read.
         /// </summary>
-        public Reservations GetReservations()
+        public Reservations GetReservations(string accessToken, string pageLink = null)
         {
-            var client = new RestClient(apiUrl + "/bookings?modifiedFrom=2022-04-15 00:00:00");
+            var client = new RestClient(pageLink ?? apiUrl + "/bookings?modifiedFrom=2022-04-15 00:00:00");
             client.Timeout = -1;
             var request = new RestRequest(Method.GET);
-            request.AddHeader("token", "YOUR_ACCESS_TOKEN");
+            request.AddHeader("token", accessToken);
             request.AddHeader("accept", "application/json");
             IRestResponse response = client.Execute(request);
             Console.WriteLine(response.Content);
-            return null;
+            return JsonConvert.DeserializeObject<Reservations>(response.Content);
         }
         //https://beds24.com/api/v2/bookings?
         //id
@@ -219,9 +222,38 @@ namespace elvatia
         //checkAvailability
 
 
-        public void downloadBookings()
+        /// <summary>
+        /// Fetches every page of bookings with an access token for the application and writes them
+        /// to the bookings file. Returns 0 once the file is written and 5 on any failure.
+        /// </summary>
+        public int downloadBookings(string application)
         {
-
+            try
+            {
+                //Get an access token from the saved refresh token
+                data = JsonConvert.DeserializeObject<Dictionary<string, string>>(AuthToken(application));
+                string accessToken = data["token"];
+                Log("Access token received");
+                //Fetch each page in turn while the API says there is a next one
+                List<Datum> bookings = new List<Datum>();
+                Reservations page = null;
+                do
+                {
+                    page = GetReservations(accessToken, page?.pages.nextPageLink);
+                    bookings.AddRange(page.data);
+                    Log("Bookings page received: " + page.data.Count + " bookings");
+                }
+                while (page.pages.nextPageExists);
+                string output = JsonConvert.SerializeObject(bookings, Formatting.Indented);
+                File.WriteAllText(bookingsFile, output);
+                Log("Downloaded " + bookings.Count + " bookings to " + bookingsFile);
+            }
+            catch (Exception e)
+            {
+                Log("General Error " + e.Message);
+                return 5;
+            }
+            return 0;
         }
         /// <summary>
         /// The console line is written first, so the message still shows when the file write fails.

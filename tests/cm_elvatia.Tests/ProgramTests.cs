@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
@@ -112,10 +113,27 @@ namespace cm_elvatia.Tests
         }
 
         [Fact]
+        public void DownloadBookingsWritesEveryPageModifiedSinceTheFixedMoment()
+        {
+            Assert.Equal(0, Run("action=invite-token", "token=CODE3", "application=Hotel").code);
+            Assert.Equal(0, Run("action=download-bookings", "application=HOTEL").code);
+            var bookings = JsonDocument.Parse(Read("elvatia-bookings.json")).RootElement;
+            Assert.Equal(new[] { 102, 104, 105, 106, 107 }, bookings.EnumerateArray().Select(b => b.GetProperty("id").GetInt32()));
+            var booking = bookings[1];
+            Assert.Equal("Patel", booking.GetProperty("lastName").GetString());
+            Assert.Equal(910, booking.GetProperty("invoiceItems")[0].GetProperty("amount").GetInt32());
+            Assert.True(booking.GetProperty("actions").GetProperty("checkAvailability").GetBoolean());
+            Assert.Contains("Downloaded 5 bookings", Read(Path.Combine("log", "elvatia.log")));
+
+            Assert.Equal(5, Run("action=download-bookings", "application=nobody").code);
+        }
+
+        [Fact]
         public void MissingActionOrParameterGivesItsExitCode()
         {
             Assert.Equal(2, Run().code);
             Assert.Equal(1, Run("action=invite-token", "application=Hotel").code);
+            Assert.Equal(1, Run("action=download-bookings").code);
             Assert.Contains("required", Read(Path.Combine("log", "elvatia.log")));
         }
     }
