@@ -25,13 +25,7 @@ namespace cm_elvatia.Tests
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             Url = "http://127.0.0.1:" + port + "/api/v2";
-            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-            foreach (var arg in new[] { "BookingApi.dll", "--urls", "http://127.0.0.1:" + port, "invite=CODE1", "invite=CODE2", "invite=CODE3", "bookings=bookings.json" })
-            {
-                start.ArgumentList.Add(arg);
-            }
-            start.WorkingDirectory = AppContext.BaseDirectory;
-            process = Process.Start(start);
+            process = Process.Start(Dotnet(AppContext.BaseDirectory, "BookingApi.dll", "--urls", "http://127.0.0.1:" + port, "invite=CODE1", "invite=CODE2", "invite=CODE3", "bookings=bookings.json"));
             process.BeginOutputReadLine();
             for (var deadline = DateTime.Now.AddSeconds(60); ; Thread.Sleep(200))
             {
@@ -44,6 +38,14 @@ namespace cm_elvatia.Tests
                 {
                 }
             }
+        }
+
+        /// <summary>
+        /// A dotnet command in the folder, with its console output redirected.
+        /// </summary>
+        public static ProcessStartInfo Dotnet(string folder, params string[] args)
+        {
+            return new ProcessStartInfo("dotnet", args) { RedirectStandardOutput = true, WorkingDirectory = folder };
         }
 
         public void Dispose()
@@ -76,12 +78,7 @@ namespace cm_elvatia.Tests
         /// </summary>
         private (int code, string output) Run(params string[] args)
         {
-            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, WorkingDirectory = folder };
-            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "cm_elvatia.dll"));
-            foreach (var arg in args)
-            {
-                start.ArgumentList.Add(arg);
-            }
+            var start = StandIn.Dotnet(folder, args.Prepend(Path.Combine(AppContext.BaseDirectory, "cm_elvatia.dll")).ToArray());
             start.Environment["ELVATIA_API_URL"] = api.Url;
             using var process = Process.Start(start);
             string output = process.StandardOutput.ReadToEnd();
