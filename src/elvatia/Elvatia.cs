@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using RestSharp;
 using Newtonsoft.Json;
 
@@ -36,8 +37,7 @@ namespace elvatia
             try
             {
                 var client = new RestClient(apiUrl + "/authentication/setup");
-                // A timeout of -1 lets the call wait with no time limit.
-                client.Timeout = -1;
+                client.Timeout = Timeout.Infinite;
                 var request = new RestRequest(Method.GET);
                 request.AddHeader("Accept", "application/json");
                 request.AddHeader("deviceName", "test");
@@ -121,7 +121,7 @@ namespace elvatia
         {
             tokens = JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(tokenFile));
             var client = new RestClient(apiUrl + "/authentication/token");
-            client.Timeout = -1;
+            client.Timeout = Timeout.Infinite;
             var request = new RestRequest(Method.GET);
             request.AddHeader("Accept", "application/json");
             request.AddHeader("refreshToken", tokens[application]);
@@ -136,7 +136,7 @@ namespace elvatia
         public Reservations GetReservations(string accessToken, string pageLink = null)
         {
             var client = new RestClient(pageLink ?? apiUrl + "/bookings?modifiedFrom=2022-04-15 00:00:00");
-            client.Timeout = -1;
+            client.Timeout = Timeout.Infinite;
             var request = new RestRequest(Method.GET);
             request.AddHeader("token", accessToken);
             request.AddHeader("accept", "application/json");
